@@ -1,0 +1,18 @@
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext) : IServiceConfigurator
+{
+  private readonly PluginContext pluginContext = pluginContext;
+
+  public void ConfigureServices(IServiceCollection services)
+  {
+    services.AddSingleton(new GoogleCalendarService(pluginContext.ContentDir));
+    services.AddSingleton<GoogleCalendarImporter>();
+    services.AddSingleton<GoogleCalendarActivityFetcher>();
+    services.AddSingleton<GoogleCalendarDayViewLoader>();
+  }
+}

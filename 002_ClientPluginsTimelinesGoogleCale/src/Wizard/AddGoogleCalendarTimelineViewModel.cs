@@ -1,0 +1,274 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
+{
+    public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWizardState>
+    {
+        private readonly ITimelineFactory timelineFactory;
+        private readonly GoogleCalendarService googleCalendarService;
+	    private CancellationTokenSource cancellationTokenSource;
+	    private bool calendarListVisible;
+	    private bool connectionStatusVisible;
+	    private DelegateCommand authorizeCommand;
+        private string title;
+	    private GoogleCalendarListItem[] calendarList;
+	    private Google.Apis.Auth.OAuth2.UserCredential credential;
+        private Exception error;
+        private string connectionErrorHelpTopic;
+        private readonly string timelineKey = Guid.NewGuid().ToString();
+
+        public DelegateCommand AuthorizeCommand
+        {
+	        get => authorizeCommand;
+	        private set => authorizeCommand = value;
+        }
+
+        public string Title
+        {
+            get => title;
+            set
+            {
+                if (title == value) return;
+                title = value;
+                OnPropertyChanged(nameof(Title));
+            }
+        }
+
+        public bool ConnectionStatusVisible
+        {
+            get => connectionStatusVisible;
+            set
+            {
+                if (connectionStatusVisible == value) return;
+                connectionStatusVisible = value;
+                OnPropertyChanged(nameof(ConnectionStatusVisible));
+                OnPropertyChanged(nameof(ConnectionSuccessful));
+            }
+        }
+        
+        public Exception Error
+        {
+            get => error;
+            set
+            {
+                if (error == value) return;
+                error = value;
+                OnPropertyChanged(nameof(ConnectionSuccessful));
+                ViewHelper.ShowError(WindowHost, error);
+            }
+        }
+        
+        public GoogleCalendarListItem[] CalendarList
+        {
+            get => calendarList;
+            set
+            {
+                if (calendarList == value) return;
+                calendarList = value;
+                OnPropertyChanged(nameof(CalendarList));
+            }
+        }
+
+        public bool CalendarListVisible
+        {
+            get => calendarListVisible;
+            set
+            {
+                if (calendarListVisible == value) return;
+                calendarListVisible = value;
+                OnPropertyChanged(nameof(CalendarListVisible));
+            }
+        }
+        
+        public string ConnectionErrorHelpTopic
+        {
+	        get => connectionErrorHelpTopic;
+	        set
+	        {
+		        if (connectionErrorHelpTopic == value) return;
+		        connectionErrorHelpTopic = value;
+		        OnPropertyChanged(nameof(ConnectionErrorHelpTopic));
+	        }
+        }
+
+        public bool ConnectionSuccessful => (base.State.EditedTimeline != null || credential != null) && Error == null;
+
+        public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
+        {
+            this.timelineFactory = timelineFactory;
+            this.googleCalendarService = googleCalendarService;
+            base.Name = Translation.Current[Constants.DisplayName];
+            Title = Translation.Current[Constants.DisplayName];
+            HelpTopic = WebTopics.HelpAddGoogleTimeline;
+
+            AuthorizeCommand = new DelegateCommand(ConnectToGoogle);
+            ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
+        }
+
+        public override async void OnViewLoaded(bool isReloaded)
+        {
+            base.OnViewLoaded(isReloaded);
+            bool flag = base.State.EditedTimeline == null;
+            if (!flag)
+            {
+                this.Title = (string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName) ? Translation.Current[Constants.TimelineNameDefault] : base.State.EditedTimeline.DisplayName);
+                await this.ShowGoogleCalendarEntriesIfAvailable();
+            }
+            this.AuthorizeCommand.CanExecute = flag;
+        }
+
+        private async void ConnectToGoogle()
+        {
+            try
+            {
+                this.IsRefreshing = true;
+                this.ShowCancelButton = true;
+
+                this.cancellationTokenSource = new CancellationTokenSource();
+                CancellationToken token = this.cancellationTokenSource.Token;
+
+                await this.Authenticate(token);
+            }
+            catch (OperationCanceledException)
+            {
+
+            }
+            catch (Exception error)
+            {
+                this.credential = null;
+                this.Error = error;
+            }
+            finally
+            {
+                this.ShowCancelButton = false;
+                this.IsRefreshing = false;
+                this.cancellationTokenSource = null;
+            }
+            try
+            {
+                await this.ShowGoogleCalendarEntriesIfAvailable();
+            }
+            catch (Exception error2)
+            {
+                this.Error = error2;
+            }
+            base.OnPropertyChanged(Constants.TimelineNameDefault);
+            this.ConnectionStatusVisible = true;
+        }
+
+        private async Task<bool> Authenticate(CancellationToken cancellationToken)
+        {
+            this.credential = await this.googleCalendarService.GetCredentialsAsync(this.timelineKey, cancellationToken);
+            return this.credential != null;
+        }
+
+        public override async Task<bool> CanMoveToNextPage()
+        {
+            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke<bool>(SaveTimeline));
+        }
+
+        private bool SaveTimeline()
+        {
+            this.ConnectionStatusVisible = false;
+            bool flag = base.State.EditedTimeline == null;
+            GoogleCalendarTimeline timeline;
+            if (flag)
+            {
+                if (credential == null)
+                {
+                    return false;
+                }
+                timeline = timelineFactory.Create(nameof(GoogleCalendarTimeline), GoogleCalendarService.ProtocolName) as GoogleCalendarTimeline;
+                timeline.SourceAddress = "";
+                timeline.TimelineKey = timelineKey;
+                timeline.SourceTypeName = nameof(GoogleCalendarTimeline);
+            }
+            else
+            {
+                timeline = (GoogleCalendarTimeline)base.State.EditedTimeline;
+            }
+            timeline.DisplayName = (!string.IsNullOrEmpty(Title)) ? Title : Translation.Current[Constants.TimelineNameDefault];
+            timeline.UpdateInterval = TimeSpan.FromMinutes(1);
+            var s = CalendarList.Where(i => i.IsChecked).ToArray();
+            bool flag3 = s.Any();
+            if (!flag3)
+            {
+                this.Error = new ArgumentException(Constants.ChooseCalendar);
+                this.ConnectionStatusVisible = true;
+                return false;
+            }
+            else
+            {
+                timeline.CalendarsToShow = s.Select(i => i.Id).ToArray();
+                bool flag2 = base.State.EditedTimeline == null;
+                if (flag2)
+                {
+                    base.State.AddTimeline(timeline);
+                }
+                else
+                {
+                    base.State.UpdateTimeline(timeline);
+                }
+                return true;
+
+            }
+
+        }
+
+        private async Task ShowGoogleCalendarEntriesIfAvailable()
+        {
+            GoogleCalendarTimeline timeline = (GoogleCalendarTimeline)base.State.EditedTimeline;
+            bool flag = timeline == null;
+            if (flag)
+            {
+                this.CalendarList = await this.googleCalendarService.GetCalendarList(this.timelineKey);
+            }
+            else
+            {
+                this.CalendarList = await this.googleCalendarService.GetCalendarList(timeline.TimelineKey);
+                bool flag2 = timeline.CalendarsToShow != null;
+                if (flag2)
+                {
+                    foreach (GoogleCalendarListItem googleCalendarListItem in this.CalendarList)
+                    {
+                        bool flag3 = timeline.CalendarsToShow.Contains(googleCalendarListItem.Id);
+                        if (flag3)
+                        {
+                            googleCalendarListItem.IsChecked = true;
+                        }
+                    }
+                }
+            }
+            CalendarListVisible = true;
+
+        }
+
+
+        public override WizardModel<TimelineEditorWizardState> GetNextPage() => null;
+        
+        public override bool IsLastPage => true;
+
+        protected override void OnCancel()
+        {
+            bool flag = cancellationTokenSource != null;
+            if (flag)
+            {
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource.Dispose();
+                base.OnCloseRequested(MessageButtons.Cancel);
+            }
+        }
+    }
+
+}

@@ -1,0 +1,11 @@
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator {
+    public void ConfigureServices(IServiceCollection services) {
+        services.AddSingleton<OutlookCalendarDayViewLoader>();
+        services.AddSingleton<OutlookCalendarActivityFetcher>();
+    }
+}
