@@ -24,7 +24,7 @@ namespace Plugins.MsProject
                 processName, StringComparison.InvariantCultureIgnoreCase);
         }
 
-        private DocumentInfo GetDocumentInfo()
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
         {
             DocumentInfo result = null;
 
