@@ -11,8 +11,10 @@ using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -27,6 +29,7 @@ public sealed class PluginHost : IDisposable
         typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
         typeof(Plugins.MsProject.MsProjectRetriever).Assembly,
+        typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
     ];
 
     private static readonly MethodInfo CreateFactoryMethod =
@@ -101,6 +104,37 @@ public sealed class PluginHost : IDisposable
 
         return null;
     }
+
+    /// <summary>A timeline from a JSON file: {"type": timeline type name, "properties": {name: value}}.</summary>
+    public Timeline LoadTimeline(string path)
+    {
+        var json = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+        var typeName = json.GetProperty("type").GetString();
+        var timeline = services.GetRequiredService<ITimelineFactory>().Create(typeName, typeName);
+        timeline.SourceTypeName = typeName;
+        foreach (var property in json.GetProperty("properties").EnumerateObject())
+            timeline.Properties[property.Name] = ToValue(property.Value);
+        return timeline;
+    }
+
+    /// <summary>Loads a day as the day view does: the timeline's activities, or the error its loader reported.</summary>
+    public (Activity[] Activities, Exception Error) LoadDay(Timeline timeline, DateTime day)
+    {
+        TimeSpan shift = services.GetRequiredService<GlobalAppSettings>().DayStartShift;
+        var loaded = new TaskCompletionSource<(Activity[], Exception)>();
+        services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[timeline.SourceTypeName].BeginLoad(
+            new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
+            day.Date + shift,
+            day.Date.AddDays(1) + shift,
+            (results, error) => loaded.TrySetResult((results?.GetValueOrDefault(timeline)?.Activities, error)));
+        return loaded.Task.Result;
+    }
+
+    /// <summary>The timeline's activities from the first to the last day, as a report fetches them.</summary>
+    public Activity[] Fetch(Timeline timeline, DateTime from, DateTime to) =>
+        services.GetRequiredService<SourceTypeRegistry>().ActivityFetchers[timeline.SourceTypeName]
+            .Enumerate(timeline, DateTimeHelper.ToDayNumber(from), DateTimeHelper.ToDayNumber(to), "", default)
+            .ToArray();
 
     public static void LoadSettings(GlobalAppSettings settings, string path)
     {

@@ -106,7 +106,7 @@ namespace Finkit.ManicTime.Shared.Exceptions
 
 namespace Finkit.ManicTime.Client.ActivityTimelines
 {
-    public class SourceType(string name, Func<string> getDisplayName, int order)
+    public class SourceType(string name, Func<string> getDisplayName, int order = 0)
     {
         public string Name => name;
         public int Order => order;

@@ -204,8 +204,8 @@ public class AddOutlookCalendarSourceTimelineViewModel
 
             if (State.EditedTimeline is null)
             {
-                outlookCalendarTimeline = (OutlookCalendarTimeline)m_TimelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-                outlookCalendarTimeline.SourceTypeName = "OutlookCalendar";
+                outlookCalendarTimeline = (OutlookCalendarTimeline)m_TimelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                outlookCalendarTimeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
             }
             else
             {
