@@ -30,6 +30,7 @@ public sealed class PluginHost : IDisposable
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
         typeof(Plugins.MsProject.MsProjectRetriever).Assembly,
         typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
+        typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
     ];
 
     private static readonly MethodInfo CreateFactoryMethod =

@@ -41,7 +41,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
             Func<Group> defaultDisplayNameGroupFactory = () => this.timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> defaultActivityFactory = () => this.timelineEntityFactory.Create<Activity>(timeline);
             DayStartShift dayStartShift = this.globalAppSettings.DayStartShift;
-            foreach(var activity in this.GetEvents(startDate, endDate, dayStartShift).ResetActivityGroups(defaultDisplayNameGroupFactory).OrderByDescending(a => a.EndTime))
+            foreach(var activity in this.GetEvents((ExchangeCalendarTimeline)timeline, defaultDisplayNameGroupFactory, defaultActivityFactory, startDate, endDate, dayStartShift).OrderByDescending(a => a.EndTime))
             {
                 
                 yield return activity;

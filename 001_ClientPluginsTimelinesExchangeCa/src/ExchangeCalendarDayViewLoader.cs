@@ -62,7 +62,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
                         var dayStartOffset = dayStartShift.IntValue;
                         var fromTime = fromLocalTime.AddMinutes(-dayStartOffset);
                         Func<Group> defaultDisplayNameGroupFactory = () => this.timelineEntityFactory.Create<Group>(timeline);
-                        var activities = this.office365CalenderService.GetActivitiesInRange(fromTime, toLocalTime, dayStartShift).MoveToGroup(defaultDisplayNameGroupFactory).OrderByDescending(a => a.EndTime).ToArray();
+                        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeTimeline.AccessToken != null)
+                        {
+                            this.credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+                        }
+                        var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, defaultDisplayNameGroupFactory, () => this.timelineEntityFactory.Create<Activity>(timeline), fromTime, toLocalTime, this.office365CalenderService, password => password, dayStartShift).OrderByDescending(a => a.EndTime).ToArray();
                         results.Add(timeline, new DayViewLoadResult(activities, new Folder[0], null));
                     }
                     

@@ -10,6 +10,7 @@ using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using Finkit.ManicTime.Shared.TimeProviders;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
+using ManicTime.Office365Calendar.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -136,8 +137,8 @@ public static class ExchangeCalendarImporter
 
     private static Group SetDefault(this Group group)
     {
-        group.DisplayName = ExchangeCalendarPluginConstants.Name;
-        group.SourceId = ExchangeCalendarPluginConstants.Name;
+        group.DisplayName = ExchangeCalendarLoaderPluginConstants.Name;
+        group.SourceId = ExchangeCalendarLoaderPluginConstants.Name;
         group.DisplayKey = group.DisplayName;
 
         // default color for ManicTime/ExchangeCalendar groups
@@ -173,8 +174,8 @@ public static class ExchangeCalendarImporter
     {
         var group = getNewGroup();
 
-        group.DisplayName = ExchangeCalendarPluginConstants.Name;
-        group.SourceId = ExchangeCalendarPluginConstants.Name;
+        group.DisplayName = ExchangeCalendarLoaderPluginConstants.Name;
+        group.SourceId = ExchangeCalendarLoaderPluginConstants.Name;
         
         group.DisplayKey = group.DisplayName;
 

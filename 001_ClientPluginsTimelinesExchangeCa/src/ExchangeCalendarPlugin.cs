@@ -15,6 +15,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public class ExchangeCalendarPlugin
 {
     private const string NameTranslationKey = "ManicTime.Plugin.ExchangeCalendar.Name";
+    public const string UniqueName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
 
     public ExchangeCalendarPlugin(
         ITranslator translator,

@@ -1,5 +1,6 @@
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
+using ManicTime.Office365Calendar.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;

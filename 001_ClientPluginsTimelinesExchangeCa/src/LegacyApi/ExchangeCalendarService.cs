@@ -7,7 +7,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 	{
 		public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 		{
-			var uri = new Uri("https://exchange2010-f.example/ews/exchange.asmx");
+			var uri = new Uri(Environment.GetEnvironmentVariable("EWS_URL") ?? "https://exchange2010-f.example/ews/exchange.asmx");
 			var binding = new BasicHttpBinding
 			{
 				Security = { Mode = BasicHttpSecurityMode.Transport, Transport = { ClientCredentialType = HttpClientCredentialType.Basic } }
@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 			findItemRequestBody.Traversal = ItemQueryTraversalType.Shallow;
 			var itemShape = new ItemResponseShapeType
 			{
-				BaseShape = DefaultShapeNamesType.IdOnly, // IdOnly or AllProperties
+				BaseShape = DefaultShapeNamesType.AllProperties, // IdOnly or AllProperties
 			};
 			findItemRequestBody.ItemShape = itemShape;
 			findItemRequestBody.Item = calendarView;
