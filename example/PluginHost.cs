@@ -31,6 +31,7 @@ public sealed class PluginHost : IDisposable
         typeof(Plugins.MsProject.MsProjectRetriever).Assembly,
         typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
+        typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
     ];
 
     private static readonly MethodInfo CreateFactoryMethod =

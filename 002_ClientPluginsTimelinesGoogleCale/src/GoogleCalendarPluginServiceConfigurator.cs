@@ -1,4 +1,5 @@
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,5 +15,6 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
     services.AddSingleton<GoogleCalendarImporter>();
     services.AddSingleton<GoogleCalendarActivityFetcher>();
     services.AddSingleton<GoogleCalendarDayViewLoader>();
+    services.AddTransient<AddGoogleCalendarTimelineViewModel>();
   }
 }

@@ -5,7 +5,7 @@ using Google.Apis.Http;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.GoogleCalendar;
 using System;
 using System.Collections.Generic;
@@ -17,6 +17,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
     public class GoogleCalendarService
     {
+        public const string ProtocolName = GoogleCalendarPlugin.TimelineTypeName;
+
         private readonly FileDataStore _dataStore;
         private readonly string _clientSecret;
         private readonly string _clientId;
@@ -111,6 +113,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 {
                     HttpClientInitializer = (IConfigurableHttpClientInitializer)credential,
                     ApplicationName = GoogleApiService.ApplicationName,
+                    BaseUri = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URL"),
                 });
             return service;
         }

@@ -11,6 +11,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             set { Properties["pr_group_color"] = value; }
         }
 
+        public string TimelineKey
+        {
+            get { return GetPropertyValueOrDefault<string>("pr_timeline_key"); }
+            set { Properties["pr_timeline_key"] = value; }
+        }
+
         public string[] CalendarsToShow
         {
             get { return GetPropertyValueOrDefault<string[]>("pr_calendar_to_show"); }

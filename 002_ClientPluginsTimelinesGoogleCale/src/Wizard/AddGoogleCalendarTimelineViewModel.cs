@@ -189,10 +189,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 {
                     return false;
                 }
-                timeline = timelineFactory.Create(nameof(GoogleCalendarTimeline), GoogleCalendarService.ProtocolName) as GoogleCalendarTimeline;
+                timeline = timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarService.ProtocolName) as GoogleCalendarTimeline;
                 timeline.SourceAddress = "";
                 timeline.TimelineKey = timelineKey;
-                timeline.SourceTypeName = nameof(GoogleCalendarTimeline);
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
             else
             {
