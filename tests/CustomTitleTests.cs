@@ -94,11 +94,13 @@ public class CustomTitleTests
         Assert.Equal("new", Find(test, "writer", "c - Writer").DocumentName);
     }
 
+    private static readonly string JumpListDir =
+        Directory.CreateDirectory(Path.Combine(TestHost.AppData, "Microsoft", "Windows", "Recent", "AutomaticDestinations")).FullName;
+
     [Fact]
     public void JumpListsGiveTheRecentFilesFullPath()
     {
-        var jumpListDir = Directory.CreateDirectory(Path.Combine(TestHost.AppData, "Microsoft", "Windows", "Recent", "AutomaticDestinations"));
-        File.WriteAllLines(Path.Combine(jumpListDir.FullName, "writer.automaticDestinations-ms"), ["/home/u/other.txt", "/home/u/docs/report.txt"]);
+        File.WriteAllLines(Path.Combine(JumpListDir, "writer.automaticDestinations-ms"), ["/home/u/other.txt", "/home/u/docs/report.txt"]);
         using var test = new TestHost();
         WriteRules(test, "jumper\t(.+) - Jumper");
         test.Settings.Set(Settings.PluginEnabled, true);
@@ -107,5 +109,22 @@ public class CustomTitleTests
 
         Assert.Equal(("report.txt", "/home/u/docs/report.txt"), (document.DocumentGroupName, document.DocumentName));
         Assert.Equal("unknown.txt", Find(test, "jumper", "unknown.txt - Jumper", pid: 42).DocumentName);
+    }
+
+    [Fact]
+    public void FileMissingFromTheJumpListsIsLookedUpAgainThenTheTitleAloneIsKept()
+    {
+        var jumpList = Path.Combine(JumpListDir, "retrier.automaticDestinations-ms");
+        File.WriteAllLines(jumpList, ["/home/u/first.txt"]);
+        using var test = new TestHost();
+        WriteRules(test, "retrier\t(.+) - Retrier");
+        test.Settings.Set(Settings.PluginEnabled, true);
+        for (var lookUp = 0; lookUp < 4; lookUp++)
+            Assert.Equal("late.txt", Find(test, "retrier", "late.txt - Retrier", pid: 7).DocumentName);
+
+        File.AppendAllLines(jumpList, ["/home/u/late.txt"]);
+
+        Assert.Equal("late.txt", Find(test, "retrier", "late.txt - Retrier", pid: 7).DocumentName);
+        Assert.Equal("/home/u/late.txt", Find(test, "retrier", "late.txt - Retrier", pid: 8).DocumentName);
     }
 }

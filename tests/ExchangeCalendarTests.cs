@@ -2,7 +2,6 @@ using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Common.Core;
-using Finkit.ManicTime.Plugins.Activities;
 using Microsoft.Extensions.DependencyInjection;
 
 public class ExchangeCalendarTests
@@ -23,22 +22,18 @@ public class ExchangeCalendarTests
         Timeline(test, ("AccessToken", "graph-token"), ("ValidUntilUtc", "2099-01-01T00:00:00Z"),
             ("SerializedTokenCache", new int[0]), ("SelectedCalendars", selectedCalendars));
 
-    private static string[] Lines(IEnumerable<Activity> activities) => activities
-        .Select(a => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.DisplayName} / {a.Group.DisplayName} {a.Group.Color:x6}{(a.IsActive ? "" : " inactive")}")
-        .ToArray();
-
     [Fact]
     public void Office365DayViewShowsTheSelectedCalendarsElseTheDefaultOne()
     {
         using var test = new TestHost();
 
-        Assert.Equal(["18 15:00-18 16:00 Dentist / Home cc3333"], Lines(test.Host.LoadDay(Office365(test, "home"), Day).Activities));
+        Assert.Equal(["18 15:00-18 16:00 Dentist / Home cc3333"], TestHost.Lines(test.Host.LoadDay(Office365(test, "home"), Day).Activities));
         Assert.Equal(
         [
             "18 23:00-19 00:00 Late call / Exchange Calendar 0078d7",
             "18 00:00-19 00:00 Holiday / Exchange Calendar 0078d7 inactive",
             "18 09:00-18 09:30 Standup (at Room 1) (category: Team) / Exchange Calendar 0078d7",
-        ], Lines(test.Host.LoadDay(Office365(test), Day).Activities));
+        ], TestHost.Lines(test.Host.LoadDay(Office365(test), Day).Activities));
     }
 
     [Fact]
@@ -53,7 +48,7 @@ public class ExchangeCalendarTests
             "18 23:00-19 00:00 Late call / Work 3366cc",
             "18 00:00-19 00:00 Holiday / Work 3366cc inactive",
             "18 09:00-18 09:30 Standup (at Room 1) (category: Team) / Work 3366cc",
-        ], Lines(test.Host.Fetch(Office365(test, "work"), Day, Day.AddDays(1))));
+        ], TestHost.Lines(test.Host.Fetch(Office365(test, "work"), Day, Day.AddDays(1))));
     }
 
     [Fact]
@@ -78,7 +73,7 @@ public class ExchangeCalendarTests
         [
             "18 00:00-19 00:00 Offsite / Exchange Calendar 0078d7 inactive",
             "18 10:00-18 11:00 Budget (at Hall) (category: Finance) / Exchange Calendar 0078d7",
-        ], Lines(test.Host.LoadDay(Timeline(test, ("Username", "legacy@example.org"), ("Password", "legacy-secret")), Day).Activities));
+        ], TestHost.Lines(test.Host.LoadDay(Timeline(test, ("Username", "legacy@example.org"), ("Password", "legacy-secret")), Day).Activities));
 
         var (activities, error) = test.Host.LoadDay(Timeline(test, ("Username", "legacy@example.org"), ("Password", "wrong")), Day);
         Assert.Null(activities);

@@ -2,7 +2,6 @@ using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Common.Core;
-using Finkit.ManicTime.Plugins.Activities;
 using Microsoft.Extensions.DependencyInjection;
 
 public class GoogleCalendarTests
@@ -23,10 +22,6 @@ public class GoogleCalendarTests
         return timeline;
     }
 
-    private static string[] Lines(IEnumerable<Activity> activities) => activities
-        .Select(a => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.DisplayName} / {a.Group.DisplayName} {a.Group.Color:x6}{(a.IsActive ? "" : " inactive")}")
-        .ToArray();
-
     [Fact]
     public void DayViewShowsTheTimelinesCalendars()
     {
@@ -37,7 +32,7 @@ public class GoogleCalendarTests
             "18 13:00-18 14:00 Planning (Lab) / Team ac725e",
             "18 00:00-19 00:00 Party / Team ac725e",
             "18 07:00-18 08:00 Gym / Private 16a765",
-        ], Lines(test.Host.LoadDay(Timeline(test, "google-token"), Day).Activities));
+        ], TestHost.Lines(test.Host.LoadDay(Timeline(test, "google-token"), Day).Activities));
     }
 
     [Fact]
@@ -51,7 +46,7 @@ public class GoogleCalendarTests
             "18 00:00-19 00:00 Party / Team ac725e",
             "18 13:00-18 14:00 Planning (Lab) / Team ac725e",
             "18 07:00-18 08:00 Gym / Private 16a765",
-        ], Lines(test.Host.Fetch(Timeline(test, "google-token"), Day, Day.AddDays(1))));
+        ], TestHost.Lines(test.Host.Fetch(Timeline(test, "google-token"), Day, Day.AddDays(1))));
     }
 
     [Fact]

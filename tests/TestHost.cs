@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.AppSettings;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -41,6 +42,11 @@ public sealed class TestHost : IDisposable
     public GlobalAppSettings Settings { get; } = new();
     public PluginHost Host { get; }
     public string ContentDir(string part) => Path.Combine(DataDir, "Plugins", part);
+
+    /// <summary>An activity a line: days and times, names, group colour, and whether it is inactive.</summary>
+    public static string[] Lines(IEnumerable<Activity> activities) => activities
+        .Select(a => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.DisplayName} / {a.Group.DisplayName} {a.Group.Color:x6}{(a.IsActive ? "" : " inactive")}")
+        .ToArray();
 
     public void Dispose()
     {
