@@ -288,11 +288,11 @@ namespace Finkit.ManicTime.Common
     public static class SpecificationKeys
     {
         public const string ManicTime_Plugin_Timeline_DefaultDisplayName_ExchangeCalendar =
-            "ManicTime.Plugin.Timeline.DefaultDisplayName.ExchangeCalendar";
+            "Plugin.Timeline.DefaultDisplayName.ExchangeCalendar";
     }
 
     public static class SpecKeys
     {
-        public const string ManicTime_Plugin_ExchangeCalendar_Description_Spec = "ManicTime.Plugin.ExchangeCalendar.Description";
+        public const string ManicTime_Plugin_ExchangeCalendar_Description_Spec = "Plugin.ExchangeCalendar.Description";
     }
 }
