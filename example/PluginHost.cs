@@ -67,9 +67,10 @@ public sealed class PluginHost : IDisposable
             AssemblyDir = Path.GetDirectoryName(part.Location),
             ContentDir = Path.Combine(settings.GetSnapshot().DataDir(), "Plugins", part.GetName().Name),
         });
+        var types = Parts.ToDictionary(part => part, LoadableTypes);
         foreach (var part in Parts)
         {
-            foreach (var type in LoadableTypes(part).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t)))
+            foreach (var type in types[part].Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t)))
                 ((IServiceConfigurator)Activator.CreateInstance(type, ContextArgument(type, contexts[part])))
                     .ConfigureServices(collection);
         }
@@ -80,7 +81,7 @@ public sealed class PluginHost : IDisposable
                 p => CreateFactoryMethod.MakeGenericMethod(serviceType).Invoke(null, [p]));
 
         var provider = collection.BuildServiceProvider();
-        var plugins = Parts.SelectMany(part => LoadableTypes(part)
+        var plugins = Parts.SelectMany(part => types[part]
                 .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
                 .Select(t => ActivatorUtilities.CreateInstance(provider, t, ContextArgument(t, contexts[part]))))
             .ToList();
@@ -169,7 +170,7 @@ public sealed class PluginHost : IDisposable
         type.GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType == typeof(PluginContext))) ? [context] : [];
 
     // A part's WPF views can't load where WPF doesn't run; the host passes them over.
-    private static IEnumerable<Type> LoadableTypes(Assembly part)
+    private static Type[] LoadableTypes(Assembly part)
     {
         try
         {
@@ -177,7 +178,7 @@ public sealed class PluginHost : IDisposable
         }
         catch (ReflectionTypeLoadException ex)
         {
-            return ex.Types.OfType<Type>();
+            return ex.Types.OfType<Type>().ToArray();
         }
     }
 }
