@@ -27,10 +27,10 @@ namespace Plugins.CustomTitle
 
             lock (syncRoot)
             {
-                foreach (var file in Directory.EnumerateFiles(directory, "*.automaticDestinations-ms")
-                             .OrderByDescending(File.GetLastWriteTimeUtc))
+                foreach (var (file, timestamp) in Directory.EnumerateFiles(directory, "*.automaticDestinations-ms")
+                             .Select(file => (file, timestamp: File.GetLastWriteTimeUtc(file)))
+                             .OrderByDescending(entry => entry.timestamp))
                 {
-                    var timestamp = File.GetLastWriteTimeUtc(file);
                     if (!jumpLists.TryGetValue(file, out var jumpList) || jumpList.Timestamp != timestamp)
                     {
                         jumpList = new AutomaticDestinationWithTimestamp(JumpList.JumpList.LoadAutoJumplist(file), timestamp);
