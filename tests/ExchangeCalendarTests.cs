@@ -1,7 +1,9 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Plugins.Timelines;
 using Microsoft.Extensions.DependencyInjection;
 
 public class ExchangeCalendarTests
@@ -23,17 +25,25 @@ public class ExchangeCalendarTests
             ("SerializedTokenCache", new int[0]), ("SelectedCalendars", selectedCalendars));
 
     [Fact]
-    public void Office365DayViewShowsTheSelectedCalendarsElseTheDefaultOne()
+    public void Office365DayViewShowsEachTimelinesSelectedCalendarsElseTheDefaultOne()
     {
         using var test = new TestHost();
+        var home = Office365(test, "home");
+        var byDefault = Office365(test);
+        var loaded = new TaskCompletionSource<Dictionary<Timeline, DayViewLoadResult>>();
 
-        Assert.Equal(["18 15:00-18 16:00 Dentist / Home cc3333"], TestHost.Lines(test.Host.LoadDay(Office365(test, "home"), Day).Activities));
+        // The day view loads every timeline of the source type in one call.
+        test.Host.Services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[ExchangeCalendarPlugin.UniqueName].BeginLoad(
+            new() { [home] = null, [byDefault] = null }, Day, Day.AddDays(1),
+            (results, error) => { if (error != null) loaded.SetException(error); else loaded.SetResult(results); });
+
+        Assert.Equal(["18 15:00-18 16:00 Dentist / Home cc3333"], TestHost.Lines(loaded.Task.Result[home].Activities));
         Assert.Equal(
         [
             "18 23:00-19 00:00 Late call / Exchange Calendar 0078d7",
             "18 00:00-19 00:00 Holiday / Exchange Calendar 0078d7 inactive",
             "18 09:00-18 09:30 Standup (at Room 1) (category: Team) / Exchange Calendar 0078d7",
-        ], TestHost.Lines(test.Host.LoadDay(Office365(test), Day).Activities));
+        ], TestHost.Lines(loaded.Task.Result[byDefault].Activities));
     }
 
     [Fact]

@@ -66,6 +66,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             catch (Exception ex)
             {
                 ApplicationLog.WriteError(ex);
+                throw;
             }
         }
 

@@ -116,9 +116,9 @@ public class Office365CalendarService
         timeline.AccessToken = _globCredentials.AccessToken;
         timeline.ValidUntilUtc = Finkit.ManicTime.Shared.Helpers.SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
         timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(b => (int)b).ToArray();
+        timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
         var resultTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
         timeline.Timestamp = resultTimeline.Timestamp;
-        timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
     }
 
 }

@@ -23,7 +23,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 				MaxEntriesReturned = 100,
 				MaxEntriesReturnedSpecified = true,
 			};
-			return GetCalendarItemsEnumerable(client, calendarView);
+			try
+			{
+				return GetCalendarItemsEnumerable(client, calendarView);
+			}
+			finally
+			{
+				client.Abort();
+			}
 		}
 
 		private static IEnumerable<CalendarItemType> GetCalendarItemsEnumerable(ExchangeServicePortTypeClient client, CalendarViewType calendarView)

@@ -230,7 +230,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			{
 				ShowCancelButton = false;
 				IsRefreshing = false;
-				cancellationTokenSource = null;
+				Interlocked.Exchange(ref cancellationTokenSource, null)?.Dispose();
 			}
 		}
 		
@@ -350,10 +350,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 		protected override void OnCancel()
 		{
-			if (cancellationTokenSource != null)
+			var source = Interlocked.Exchange(ref cancellationTokenSource, null);
+			if (source != null)
 			{
-				cancellationTokenSource.Cancel();
-				cancellationTokenSource.Dispose();
+				source.Cancel();
+				source.Dispose();
 				OnCloseRequested(MessageButtons.Cancel);
 			}
 		}
