@@ -76,7 +76,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             {
                 await GetCalendarColors(timelineKey);
             }
-            var service = await CreateCalendarService(timelineKey).ConfigureAwait(false);
+            using var service = await CreateCalendarService(timelineKey).ConfigureAwait(false);
             return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, this.CalendarColors)
                     .ConfigureAwait(false);
         }
@@ -87,7 +87,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// <param name="timelineKey">The timeline key.</param>
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var service = await CreateCalendarService(timelineKey).ConfigureAwait(false);
+            using var service = await CreateCalendarService(timelineKey).ConfigureAwait(false);
             var response = await GoogleApiService.GetCalendarListAsync(service);
             return response.Items.Select(CreateGoogleCalendarListItem).ToArray();
         }
@@ -98,7 +98,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// <param name="timelineKey">The timeline key.</param>
         private async Task GetCalendarColors(string timelineKey)
         {
-            var service = await CreateCalendarService(timelineKey).ConfigureAwait(false);
+            using var service = await CreateCalendarService(timelineKey).ConfigureAwait(false);
             CalendarColors = await GoogleApiService.GetColorsAsync(service);
         }
 

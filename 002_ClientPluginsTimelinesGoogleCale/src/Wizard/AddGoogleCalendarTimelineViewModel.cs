@@ -123,13 +123,22 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!flag)
             {
                 this.Title = (string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName) ? Translation.Current[Constants.TimelineNameDefault] : base.State.EditedTimeline.DisplayName);
-                await this.ShowGoogleCalendarEntriesIfAvailable();
+                try
+                {
+                    await this.ShowGoogleCalendarEntriesIfAvailable();
+                }
+                catch (Exception error)
+                {
+                    this.Error = error;
+                }
             }
             this.AuthorizeCommand.CanExecute = flag;
         }
 
         private async void ConnectToGoogle()
         {
+            this.error = null;
+            this.ConnectionStatusVisible = false;
             try
             {
                 this.IsRefreshing = true;
@@ -157,7 +166,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             try
             {
-                await this.ShowGoogleCalendarEntriesIfAvailable();
+                if (this.credential != null)
+                {
+                    await this.ShowGoogleCalendarEntriesIfAvailable();
+                }
             }
             catch (Exception error2)
             {
@@ -200,7 +212,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             timeline.DisplayName = (!string.IsNullOrEmpty(Title)) ? Title : Translation.Current[Constants.TimelineNameDefault];
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
-            var s = CalendarList.Where(i => i.IsChecked).ToArray();
+            var s = (CalendarList ?? new GoogleCalendarListItem[0]).Where(i => i.IsChecked).ToArray();
             bool flag3 = s.Any();
             if (!flag3)
             {
@@ -242,11 +254,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 {
                     foreach (GoogleCalendarListItem googleCalendarListItem in this.CalendarList)
                     {
-                        bool flag3 = timeline.CalendarsToShow.Contains(googleCalendarListItem.Id);
-                        if (flag3)
-                        {
-                            googleCalendarListItem.IsChecked = true;
-                        }
+                        googleCalendarListItem.IsChecked = timeline.CalendarsToShow.Contains(googleCalendarListItem.Id);
                     }
                 }
             }
