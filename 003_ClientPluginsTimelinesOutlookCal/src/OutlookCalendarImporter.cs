@@ -266,7 +266,7 @@ public static class OutlookCalendarImporter
                 var name = InvokeMember(fld, "Name", BindingFlags.GetProperty);
                 if (folderType == 1)
                 {
-                    var entryId = InvokeMember(fld, "StoreID", BindingFlags.GetProperty);
+                    var entryId = InvokeMember(fld, "EntryID", BindingFlags.GetProperty);
 
                     outlookCalendarFolders.Add(new OutlookCalendarFolder
                     {
