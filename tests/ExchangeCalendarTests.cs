@@ -25,7 +25,7 @@ public class ExchangeCalendarTests
             ("SerializedTokenCache", new int[0]), ("SelectedCalendars", selectedCalendars));
 
     [Fact]
-    public void Office365DayViewShowsEachTimelinesSelectedCalendarsElseTheDefaultOne()
+    public async Task Office365DayViewShowsEachTimelinesSelectedCalendarsElseTheDefaultOne()
     {
         using var test = new TestHost();
         var home = Office365(test, "home");
@@ -36,14 +36,15 @@ public class ExchangeCalendarTests
         test.Host.Services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[ExchangeCalendarPlugin.UniqueName].BeginLoad(
             new() { [home] = null, [byDefault] = null }, Day, Day.AddDays(1),
             (results, error) => { if (error != null) loaded.SetException(error); else loaded.SetResult(results); });
+        var results = await loaded.Task;
 
-        Assert.Equal(["18 15:00-18 16:00 Dentist / Home cc3333"], TestHost.Lines(loaded.Task.Result[home].Activities));
+        Assert.Equal(["18 15:00-18 16:00 Dentist / Home cc3333"], TestHost.Lines(results[home].Activities));
         Assert.Equal(
         [
             "18 23:00-19 00:00 Late call / Exchange Calendar 0078d7",
             "18 00:00-19 00:00 Holiday / Exchange Calendar 0078d7 inactive",
             "18 09:00-18 09:30 Standup (at Room 1) (category: Team) / Exchange Calendar 0078d7",
-        ], TestHost.Lines(loaded.Task.Result[byDefault].Activities));
+        ], TestHost.Lines(results[byDefault].Activities));
     }
 
     [Fact]
