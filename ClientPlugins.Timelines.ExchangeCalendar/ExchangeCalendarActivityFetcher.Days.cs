@@ -26,7 +26,7 @@ public partial class ExchangeCalendarActivityFetcher
             // The importer shifts the day's midnight by the day-start shift itself.
             var day = date.AsStartDateTime(TimeSpan.Zero);
             foreach (var activity in ExchangeCalendarImporter.GetEvents(timeline, getNewGroup, getNewActivity,
-                         day, day.AddDays(1), this.office365CalenderService, password => password, dayStartShift))
+                         day, day.AddDays(1), this.office365CalendarService, password => password, dayStartShift))
             {
                 yield return activity;
             }

@@ -21,18 +21,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
     public partial class ExchangeCalendarActivityFetcher : IActivityFetcher {
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
-        private readonly IPE persistedQueriesClient;
+        private readonly Office365CalendarService office365CalendarService;
+        private readonly IPersistedQueriesClient persistedQueriesClient;
         private readonly GlobalAppSettings globalAppSettings;
         public ExchangeCalendarActivityFetcher(   ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPersistedQueriesClient persistedQueriesClient,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
-            this.office365CalenderService = office365CalenderService;
-            this.persistedQueriesClient = iIpe;
+            this.office365CalendarService = office365CalendarService;
+            this.persistedQueriesClient = persistedQueriesClient;
             this.globalAppSettings = globalAppSettings;
             this.credentials = credentials;
         }

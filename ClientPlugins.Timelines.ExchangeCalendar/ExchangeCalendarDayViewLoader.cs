@@ -26,19 +26,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
-        private readonly IPE persistedQueriesClient;
+        private readonly Office365CalendarService office365CalendarService;
+        private readonly IPersistedQueriesClient persistedQueriesClient;
         private readonly GlobalAppSettings globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPersistedQueriesClient persistedQueriesClient,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
-            this.office365CalenderService = office365CalenderService;
-            this.persistedQueriesClient = iIpe;
+            this.office365CalendarService = office365CalendarService;
+            this.persistedQueriesClient = persistedQueriesClient;
             this.globalAppSettings = globalAppSettings;
             this.credentials = credentials;
         }
@@ -67,7 +67,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
                         {
                             this.credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
                         }
-                        var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, defaultDisplayNameGroupFactory, () => this.timelineEntityFactory.Create<Activity>(timeline), fromTime, toLocalTime, this.office365CalenderService, password => password, dayStartShift).OrderByDescending(a => a.EndTime).ToArray();
+                        var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, defaultDisplayNameGroupFactory, () => this.timelineEntityFactory.Create<Activity>(timeline), fromTime, toLocalTime, this.office365CalendarService, password => password, dayStartShift).OrderByDescending(a => a.EndTime).ToArray();
                         results.Add(timeline, new DayViewLoadResult(activities, new Folder[0], null));
                     }
                     

@@ -25,7 +25,7 @@ public static class ExchangeCalendarImporter
         Func<Activity> getNewActivity,
         DateTime from,
         DateTime to,
-        Office365CalendarService office365CalenderService,
+        Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword,
         TimeSpan dayStartShift)
     {
@@ -42,12 +42,12 @@ public static class ExchangeCalendarImporter
 
         if (timeline.AccessToken != null)
         {
-            var calendarItems = office365CalenderService.GetSelectedCalendarsWithItems(
+            var calendarItems = office365CalendarService.GetSelectedCalendarsWithItems(
                 from.AddDays(NumericTables.GetDouble(0)),
                 to.AddDays(NumericTables.GetDouble(1)),
                 timeline).ToArrayAsync().Result;
 
-            var timeZoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var timeZoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             return GetEvents(getNewActivity, getNewGroup, calendarItems, from, to, dayStartShift, timeZoneSetting, timeline.SelectedCalendars.IsNullOrEmpty());
         }

@@ -56,8 +56,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 AuthenticationResult result = await publicClientApplication.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
 
                 _globalCredentials.SetGlobalCredentials(result, _serializedTokenCache, serializedTokenCacheFormat);
-
-                publicClientApplication = null;
             }
             catch (MsalUiRequiredException)
             {
@@ -87,9 +85,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     {
                         args.TokenCache.DeserializeAdalV3(_serializedTokenCache);
                     }
-                    catch (Exception _ex)
+                    catch (Exception adalException)
                     {
-                        ApplicationLog.WriteError(_ex);
+                        ApplicationLog.WriteError(adalException);
                     }
                 }
             }

@@ -46,7 +46,7 @@ public class Office365CalendarService
 
         foreach (var calendar in selectedCalendars)
         {
-            var items = await GetCalendarItemsAsync(calendar.Id, @from, to).ToArrayAsync();
+            var items = await GetCalendarItemsAsync(calendar.Id, from, to).ToArrayAsync();
 
             yield return new CalendarWithItems(calendar, items);
         }
@@ -114,7 +114,7 @@ public class Office365CalendarService
     private void SaveTokenCache(ExchangeCalendarTimeline timeline)
     {
         timeline.AccessToken = _globCredentials.AccessToken;
-        timeline.ValidUntilUtc = Finkit.ManicTime.Shared.Helpers.SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
+        timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
         timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(b => (int)b).ToArray();
         timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
         var resultTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;

@@ -60,7 +60,7 @@ public sealed class PluginHost : IDisposable
         collection.AddSingleton<ISourceTypeRegistry>(p => p.GetRequiredService<SourceTypeRegistry>());
         collection.AddSingleton<ITranslator>(Translation.Current);
         collection.AddSingleton<TimelinesMessageClient>();
-        collection.AddSingleton<IPE, PersistedQueriesClient>();
+        collection.AddSingleton<IPersistedQueriesClient, PersistedQueriesClient>();
 
         var contexts = Parts.ToDictionary(part => part, part => new PluginContext
         {

@@ -55,8 +55,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 				throw new Exception($"{findItemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseCode}: {findItemResponse.FindItemResponse1.ResponseMessages.Items[0].MessageText}");
 			}
 
-			var rootFolder = (FindItemResponseMessageType)findItemResponse.FindItemResponse1.ResponseMessages.Items[0];
-			var items = (ArrayOfRealItemsType)rootFolder.RootFolder.Item;
+			var responseMessage = (FindItemResponseMessageType)findItemResponse.FindItemResponse1.ResponseMessages.Items[0];
+			var items = (ArrayOfRealItemsType)responseMessage.RootFolder.Item;
 			if (items.Items == null)
 			{
 				return new CalendarItemType[0];

@@ -162,12 +162,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			ITimelineFactory timelineFactory,
 			Office365Credentials credentials,
 			Office365Authentication authentication,
-			Office365CalendarService office365CalenderService)
+			Office365CalendarService office365CalendarService)
 		{
 			this.timelineFactory = timelineFactory;
 			this.credentials = credentials;
 			this.authentication = authentication;
-			this._calendarService = office365CalenderService;
+			this._calendarService = office365CalendarService;
 			Name = Translation.Current["Wizards.Exchange.PageGeneral.Header"];
 			Title = Translation.Current["Wizards.Exchange.PageGeneral.Header"];
 			UpdateInterval = "60";
@@ -238,12 +238,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		{
 			CalendarList = await _calendarService.GetCalendarViewModelItems();
 
-			var viewModel = (ExchangeCalendarTimeline)State.EditedTimeline;
-			if(viewModel != null && viewModel.SelectedCalendars != null)
+			var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
+			if(timeline != null && timeline.SelectedCalendars != null)
 			{
 				EnumerableHelper.Each(CalendarList, d =>
 				                                    {
-					                                    if (viewModel.SelectedCalendars.Contains(d.Id))
+					                                    if (timeline.SelectedCalendars.Contains(d.Id))
 						                                    d.IsChecked = true;
 				                                    });
 			}

@@ -246,11 +246,11 @@ namespace Finkit.ManicTime.Client.Plugins
 namespace Finkit.ManicTime.Common.Servers.Repositories
 {
     /// <summary>The host's persisted-queries client.</summary>
-    public interface IPE
+    public interface IPersistedQueriesClient
     {
     }
 
-    public class PersistedQueriesClient : IPE
+    public class PersistedQueriesClient : IPersistedQueriesClient
     {
     }
 }
