@@ -36,19 +36,13 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
 		DayStartShift dayStartShift = _mtAppSettings.GetSnapshot(null, false).GetDayStartShift();
 		for (int date = endDate; date >= startDate; date--)
 		{
-			foreach (Activity activity in _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey
-				, delegate
-		        {
-			        return _timelineEntityFactory.Create<Group>(timeline);
-		        }
-				, delegate
-		        {
-			        return _timelineEntityFactory.Create<Activity>(timeline);
-		        }
-				, ((GoogleCalendarTimeline)timeline).CalendarsToShow
-				, WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift)
-				, WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift))
-				.OrderByDescending((Activity a) => a.EndTime))
+			foreach (Activity activity in _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,
+				() => _timelineEntityFactory.Create<Group>(timeline),
+				() => _timelineEntityFactory.Create<Activity>(timeline),
+				((GoogleCalendarTimeline)timeline).CalendarsToShow,
+				WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
+				WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift))
+				.OrderByDescending(a => a.EndTime))
 			{
 	            yield return activity;
 			}

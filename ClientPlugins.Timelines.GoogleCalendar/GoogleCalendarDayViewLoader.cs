@@ -26,25 +26,25 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
 
 	public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
 	{
-		ThreadHelper.QueueUserWorkItem(delegate
+		ThreadHelper.QueueUserWorkItem(() =>
         {
             try
             {
-                foreach (Timeline item in timelinesWithTimestamps.Keys)
+                foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
                     try
                     {
-                        onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)a).TimelineKey, () => _timelineEntityFactory.Create<Group>(item), () => _timelineEntityFactory.Create<Activity>(item), ((GoogleCalendarTimeline)a).CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], null)), null);
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)a).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)a).CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], null)), null);
                     }
                     catch (Exception ex)
                     {
-                        onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), ex);
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), ex2);
+                onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
             }
         });
 	}

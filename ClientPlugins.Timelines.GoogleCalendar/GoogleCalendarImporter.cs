@@ -23,54 +23,50 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
     DateTime from,
     DateTime to)
   {
-    return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(calendarEventGroup => 
+    return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(calendarEventGroup =>
     {
-      return new Func<IEnumerable<Activity>>(
-        delegate ()
+      Group group = createGroup();
+      DayStartShift dayStartShift = globalAppSettings.GetSnapshot(null, true).GetDayStartShift();
+
+      group.DisplayKey = group.DisplayName;
+      group.DisplayName = calendarEventGroup.Title;
+      group.SourceId = calendarEventGroup.Id;
+      group.Color = calendarEventGroup.Color;
+
+      return calendarEventGroup.CalendarEvents.Where(calendarEvent =>
+      {
+        if (!calendarEvent.IsAllDay || DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) > from.AsStartDate(dayStartShift) || DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) < to.AsStartDate(dayStartShift))
         {
-          Group group = createGroup();
-          DayStartShift dayStartShift = globalAppSettings.GetSnapshot(null, true).GetDayStartShift();
+          return true;
+        }
 
-          group.DisplayKey = group.DisplayName;
-          group.DisplayName = calendarEventGroup.Title;
-          group.SourceId = calendarEventGroup.Id;
-          group.Color = calendarEventGroup.Color;
+        return false;
+      }).Select(calendarEvent =>
+      {
+        Activity activity = createActivity();
 
-          return calendarEventGroup.CalendarEvents.Where<CalendarEvent>(calendarEvent => 
-          {
-            if (!calendarEvent.IsAllDay || DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) > from.AsStartDate((TimeSpan)dayStartShift) || DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) < to.AsStartDate((TimeSpan)dayStartShift))
-            {
-              return true;
-            }
+        activity.SourceId = $"{group.GroupId}_{calendarEvent.Id}";
+        activity.DisplayName = calendarEvent.Summary + (string.IsNullOrEmpty(calendarEvent.Location) ? "" : $" ({calendarEvent.Location})");
 
-            return false;
-          }).Select(calendarEvent =>
-          {
-            Activity activity = createActivity();
+        string dataAsTooltip = calendarEvent.Description;
 
-            activity.SourceId = $"{group.GroupId}_{calendarEvent.Id}";
-            activity.DisplayName = calendarEvent.Summary + (string.IsNullOrEmpty(calendarEvent.Location) ? "" : $" ({calendarEvent.Location})");
+        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(dataAsTooltip);
+        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(dataAsTooltip);
+        activity.Group = group;
 
-            string dataAsTooltip = calendarEvent.Description;
+        if (calendarEvent.IsAllDay)
+        {
+          activity.StartTime = from;
+          activity.EndTime = to;
+          activity.IsActive = true;
+          return activity;
+        }
 
-            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(dataAsTooltip);
-            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(dataAsTooltip);
-            activity.Group = group;
+        activity.StartTime = from > calendarEvent.StartTime.DateTime ? from : calendarEvent.StartTime.DateTime;
+        activity.EndTime = to < calendarEvent.EndTime.DateTime ? to : calendarEvent.EndTime.DateTime;
 
-            if (calendarEvent.IsAllDay)
-            {
-              activity.StartTime = from;
-              activity.EndTime = to;
-              activity.IsActive = true;
-              return activity;
-            }
-
-            activity.StartTime = (from > calendarEvent.StartTime.DateTime ? from : calendarEvent.StartTime.DateTime);
-            activity.EndTime = (to < calendarEvent.EndTime.DateTime ? to : calendarEvent.EndTime.DateTime);
-
-            return activity;
-          });
-        }).Invoke();
-    }).ToArray<Activity>();
+        return activity;
+      });
+    }).ToArray();
   }
 }

@@ -1,7 +1,6 @@
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
-using Google.Apis.Http;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
@@ -109,13 +108,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private async Task<CalendarService> CreateCalendarService(string timelineKey)
         {
             var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-            var service = new CalendarService(new BaseClientService.Initializer
+            return new CalendarService(new BaseClientService.Initializer
                 {
-                    HttpClientInitializer = (IConfigurableHttpClientInitializer)credential,
+                    HttpClientInitializer = credential,
                     ApplicationName = GoogleApiService.ApplicationName,
                     BaseUri = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_BASE_URL"),
                 });
-            return service;
         }
 
         /// <summary>

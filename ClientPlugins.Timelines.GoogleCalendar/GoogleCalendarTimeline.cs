@@ -7,7 +7,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
         public int GroupColor
         {
-            get { return GetPropertyValueOrDefault<Int32>("pr_group_color"); }
+            get { return GetPropertyValueOrDefault<int>("pr_group_color"); }
             set { Properties["pr_group_color"] = value; }
         }
 

@@ -119,8 +119,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         public override async void OnViewLoaded(bool isReloaded)
         {
             base.OnViewLoaded(isReloaded);
-            bool flag = base.State.EditedTimeline == null;
-            if (!flag)
+            bool isNewTimeline = base.State.EditedTimeline == null;
+            if (!isNewTimeline)
             {
                 this.Title = (string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName) ? Translation.Current[Constants.TimelineNameDefault] : base.State.EditedTimeline.DisplayName);
                 try
@@ -132,7 +132,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     this.Error = error;
                 }
             }
-            this.AuthorizeCommand.CanExecute = flag;
+            this.AuthorizeCommand.CanExecute = isNewTimeline;
         }
 
         private async void ConnectToGoogle()
@@ -171,9 +171,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     await this.ShowGoogleCalendarEntriesIfAvailable();
                 }
             }
-            catch (Exception error2)
+            catch (Exception error)
             {
-                this.Error = error2;
+                this.Error = error;
             }
             base.OnPropertyChanged(Constants.TimelineNameDefault);
             this.ConnectionStatusVisible = true;
@@ -193,9 +193,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         private bool SaveTimeline()
         {
             this.ConnectionStatusVisible = false;
-            bool flag = base.State.EditedTimeline == null;
             GoogleCalendarTimeline timeline;
-            if (flag)
+            if (base.State.EditedTimeline == null)
             {
                 if (credential == null)
                 {
@@ -212,9 +211,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             timeline.DisplayName = (!string.IsNullOrEmpty(Title)) ? Title : Translation.Current[Constants.TimelineNameDefault];
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
-            var s = (CalendarList ?? new GoogleCalendarListItem[0]).Where(i => i.IsChecked).ToArray();
-            bool flag3 = s.Any();
-            if (!flag3)
+            var selectedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(i => i.IsChecked).ToArray();
+            if (!selectedCalendars.Any())
             {
                 this.Error = new ArgumentException(Constants.ChooseCalendar);
                 this.ConnectionStatusVisible = true;
@@ -222,9 +220,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             else
             {
-                timeline.CalendarsToShow = s.Select(i => i.Id).ToArray();
-                bool flag2 = base.State.EditedTimeline == null;
-                if (flag2)
+                timeline.CalendarsToShow = selectedCalendars.Select(i => i.Id).ToArray();
+                if (base.State.EditedTimeline == null)
                 {
                     base.State.AddTimeline(timeline);
                 }
@@ -241,16 +238,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         private async Task ShowGoogleCalendarEntriesIfAvailable()
         {
             GoogleCalendarTimeline timeline = (GoogleCalendarTimeline)base.State.EditedTimeline;
-            bool flag = timeline == null;
-            if (flag)
+            if (timeline == null)
             {
                 this.CalendarList = await this.googleCalendarService.GetCalendarList(this.timelineKey);
             }
             else
             {
                 this.CalendarList = await this.googleCalendarService.GetCalendarList(timeline.TimelineKey);
-                bool flag2 = timeline.CalendarsToShow != null;
-                if (flag2)
+                if (timeline.CalendarsToShow != null)
                 {
                     foreach (GoogleCalendarListItem googleCalendarListItem in this.CalendarList)
                     {
@@ -269,8 +264,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         protected override void OnCancel()
         {
-            bool flag = cancellationTokenSource != null;
-            if (flag)
+            if (cancellationTokenSource != null)
             {
                 cancellationTokenSource.Cancel();
                 cancellationTokenSource.Dispose();
