@@ -29,22 +29,22 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShift();
             for (var date = endDate; date >= startDate; date--)
             {
-                var t = (OutlookCalendarTimeline)timeline;
+                var outlookTimeline = (OutlookCalendarTimeline)timeline;
 
                 var outlookEvents = OutlookCalendarImporter.GetEvents(
-                    t.OutlookCalendars,
-                    t.UseCategories,
+                    outlookTimeline.OutlookCalendars,
+                    outlookTimeline.UseCategories,
                     () =>
-                        m_timelineEntityFactory.Create<Group>(t),
+                        m_timelineEntityFactory.Create<Group>(outlookTimeline),
                     () =>
-                        m_timelineEntityFactory.Create<Activity>(t),
-                    date.AsStartDateTime((TimeSpan)dayStartShift),
-                    date.AsEndDateTime((TimeSpan)dayStartShift),
-                    (TimeSpan)dayStartShift);
+                        m_timelineEntityFactory.Create<Activity>(outlookTimeline),
+                    date.AsStartDateTime(dayStartShift),
+                    date.AsEndDateTime(dayStartShift),
+                    dayStartShift);
 
-                foreach (var e in outlookEvents.OrderByDescending(a => a.EndTime))
+                foreach (var activity in outlookEvents.OrderByDescending(a => a.EndTime))
                 {
-                    yield return e;
+                    yield return activity;
                 }
             }
         }

@@ -38,15 +38,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         try
                         {
-                            var t = (OutlookCalendarTimeline)timeline;
+                            var outlookTimeline = (OutlookCalendarTimeline)timeline;
                             var outlookDayViewData = OutlookCalendarImporter.GetEvents(
-                                t.OutlookCalendars,
-                                t.UseCategories,
-                                () => m_timelineEntityFactory.Create<Group>(t),
-                                () => m_timelineEntityFactory.Create<Activity>(t),
+                                outlookTimeline.OutlookCalendars,
+                                outlookTimeline.UseCategories,
+                                () => m_timelineEntityFactory.Create<Group>(outlookTimeline),
+                                () => m_timelineEntityFactory.Create<Activity>(outlookTimeline),
                                 fromLocalTime,
                                 toLocalTime,
-                                (TimeSpan)m_globalAppSettings.GetSnapshot().GetDayStartShift()
+                                m_globalAppSettings.GetSnapshot().GetDayStartShift()
                             );
 
                             onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(outlookDayViewData, new Folder[0], null)), null);

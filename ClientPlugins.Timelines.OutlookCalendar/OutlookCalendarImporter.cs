@@ -26,15 +26,14 @@ public static class OutlookCalendarImporter
         DateTime to,
         TimeSpan dayStartShift)
     {
-        object Outlook = null;
-        Activity[] retval;
+        object outlook = null;
         try
         {
             try
             {
                 try
                 {
-                    Outlook = MarshalEx.GetActiveObject("Outlook.Application");
+                    outlook = MarshalEx.GetActiveObject("Outlook.Application");
                 }
                 catch (FileNotFoundException ex)
                 {
@@ -45,19 +44,19 @@ public static class OutlookCalendarImporter
 
                     ApplicationLog.WriteError(ex);
 
-                    Outlook = MarshalEx.GetActiveObject("Outlook.Application");
+                    outlook = MarshalEx.GetActiveObject("Outlook.Application");
                 }
             }
             catch (COMException ex)
             {
                 ApplicationLog.WriteError(ex);
-                Outlook = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+                outlook = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
             }
 
-            var session = InvokeMember(Outlook, "Session", BindingFlags.GetProperty);
+            var session = InvokeMember(outlook, "Session", BindingFlags.GetProperty);
             var activities = new List<Activity>();
             var outlookGroups = new OutlookGroups();
-            var nameSpace = InvokeMember(Outlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+            var nameSpace = InvokeMember(outlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
 
             // Get categories!
             try
@@ -174,10 +173,9 @@ public static class OutlookCalendarImporter
                         }
 
                         activity.TooltipDescription = tooltipDescription;
-                        var descriptionText = tooltipDescription;
 
-                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(descriptionText);
-                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(descriptionText);
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltipDescription);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltipDescription);
                         if (isEventAllDay)
                         {
                             activity.StartTime = from;
@@ -204,60 +202,55 @@ public static class OutlookCalendarImporter
             Marshal.ReleaseComObject(nameSpace);
             Marshal.ReleaseComObject(session);
 
-            retval = activities.ToArray();
+            return activities.ToArray();
         }
         finally
         {
-            if (Outlook is not null)
+            if (outlook is not null)
             {
-                Marshal.ReleaseComObject(Outlook);
+                Marshal.ReleaseComObject(outlook);
             }
         }
-
-        return retval;
     }
 
     public static List<OutlookCalendarFolder> GetAllCalendarFolders()
     {
-        object outlookNS = null;
+        object outlook = null;
         object session;
-        object mapiFolder;
-        List<OutlookCalendarFolder> retval;
+        object folders;
 
         try
         {
-            var outlookApp = Type.GetTypeFromProgID("Outlook.Application");
-            if (outlookApp == null)
+            var outlookType = Type.GetTypeFromProgID("Outlook.Application");
+            if (outlookType == null)
             {
                 throw new InvalidOperationException(StringTable.GetString(21013));
             }
 
-            outlookNS = Activator.CreateInstance(outlookApp);
+            outlook = Activator.CreateInstance(outlookType);
 
-            session = InvokeMember(outlookNS, StringTable.GetString(21116), BindingFlags.GetProperty);
-            mapiFolder = InvokeMember(session, "Folders", BindingFlags.GetProperty);
+            session = InvokeMember(outlook, StringTable.GetString(21116), BindingFlags.GetProperty);
+            folders = InvokeMember(session, "Folders", BindingFlags.GetProperty);
 
-            var noteFolders = new List<OutlookCalendarFolder>();
-            ExpandFolder(noteFolders, "", mapiFolder, 0);
+            var calendarFolders = new List<OutlookCalendarFolder>();
+            ExpandFolder(calendarFolders, "", folders, 0);
             Marshal.ReleaseComObject(session);
-            Marshal.ReleaseComObject(mapiFolder);
+            Marshal.ReleaseComObject(folders);
 
-            retval = noteFolders;
+            return calendarFolders;
         }
         finally
         {
-            if (outlookNS != null)
+            if (outlook != null)
             {
-                Marshal.ReleaseComObject(outlookNS);
+                Marshal.ReleaseComObject(outlook);
             }
         }
-
-        return retval;
     }
 
-    private static void ExpandFolder(List<OutlookCalendarFolder> outlookCalendarFolders, string folderPath, object folder, int level)
+    private static void ExpandFolder(List<OutlookCalendarFolder> outlookCalendarFolders, string folderPath, object folders, int level)
     {
-        var fld = InvokeMember(folder, "GetFirst", BindingFlags.InvokeMethod);
+        var fld = InvokeMember(folders, "GetFirst", BindingFlags.InvokeMethod);
         while (fld is not null)
         {
             try
@@ -293,7 +286,7 @@ public static class OutlookCalendarImporter
             finally
             {
                 Marshal.ReleaseComObject(fld);
-                fld = InvokeMember(folder, "GetNext", BindingFlags.InvokeMethod);
+                fld = InvokeMember(folders, "GetNext", BindingFlags.InvokeMethod);
             }
         }
     }

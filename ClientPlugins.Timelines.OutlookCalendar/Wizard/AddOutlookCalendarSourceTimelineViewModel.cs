@@ -186,7 +186,7 @@ public class AddOutlookCalendarSourceTimelineViewModel
                 return existingCalendar.Color;
         }
 
-        return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(0x1d, 0xbc, 0x9c);
+        return ColorHelper.RgbValuesToColor(0x1d, 0xbc, 0x9c);
     }
 
     private bool ValidateConnection()
