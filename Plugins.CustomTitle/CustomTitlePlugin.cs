@@ -71,7 +71,7 @@ namespace Plugins.CustomTitle
                 }
                 else
                 {
-                    CreateDirectoryIfNotExits(newFilePath);
+                    CreateDirectoryIfNotExists(newFilePath);
                 }
                 
                 File.Move(oldFilePath, newFilePath);
@@ -91,8 +91,8 @@ namespace Plugins.CustomTitle
                     return;
                 }
 
-                CreateDirectoryIfNotExits(yamlFilePath);
-                File.WriteAllText(yamlFilePath, @Resource.EmptyYamlContent);
+                CreateDirectoryIfNotExists(yamlFilePath);
+                File.WriteAllText(yamlFilePath, Resource.EmptyYamlContent);
                 ApplicationLog.WriteInfo("Created file {yamlFilePath}", yamlFilePath);
             }
             catch (Exception ex)
@@ -101,7 +101,7 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private static void CreateDirectoryIfNotExits(string yamlFilePath)
+        private static void CreateDirectoryIfNotExists(string yamlFilePath)
         {
             var directory = Path.GetDirectoryName(yamlFilePath);
             if (directory != null && !Directory.Exists(directory))

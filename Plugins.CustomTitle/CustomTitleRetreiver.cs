@@ -13,7 +13,7 @@ namespace Plugins.CustomTitle
 	[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.DoNotCache, CallOrder = 11)]
 	public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 	{
-		private readonly string CommonRulesDir;
+		private readonly string commonRulesDir;
 		private readonly string localRulesDir;
 
 		private class TitleRule
@@ -55,7 +55,7 @@ namespace Plugins.CustomTitle
 
 		public CustomTitleRetreiver(string commonRulesDir, string localRulesDir, JumpListRecentFileRetriever jumpListRecentFileRetriever)
 		{
-			CommonRulesDir = commonRulesDir;
+			this.commonRulesDir = commonRulesDir;
 			this.localRulesDir = localRulesDir;
 			this.jumpListRecentFileRetriever = jumpListRecentFileRetriever;
 			this.recentFileCache = new RecentFileCache();
@@ -63,7 +63,7 @@ namespace Plugins.CustomTitle
 
 		public string GetCommonRulesFilePath()
 		{
-			return Path.Combine(CommonRulesDir, ".customTitle-settings");
+			return Path.Combine(commonRulesDir, ".customTitle-settings");
 		}
 
 		public string GetLocalRulesFilePath()
@@ -244,17 +244,17 @@ namespace Plugins.CustomTitle
 					if (File.Exists(filename)) text = File.ReadAllText(filename, Encoding.UTF8);
 				});
 				string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-				return lines.Where(x => !x.StartsWith("#") && x.IndexOfAny(new char[] { '\t' }) > 0).Select(x =>
+				return lines.Where(line => !line.StartsWith("#") && line.IndexOfAny(new char[] { '\t' }) > 0).Select(line =>
 				{
-					string[] tmp = x.Split('\t', StringSplitOptions.None);
-					TitleRule r = new TitleRule();
-					r.ProcessName = tmp[0].Trim();
-					r.TitlePattern = tmp[1].Trim();
-					r.DocumentPattern = GetTrimmedPart(tmp, 2);
-					r.TitleReplacement = GetTrimmedPart(tmp, 4);
-					r.DocumentReplacement = GetTrimmedPart(tmp, 3);
+					string[] fields = line.Split('\t', StringSplitOptions.None);
+					TitleRule rule = new TitleRule();
+					rule.ProcessName = fields[0].Trim();
+					rule.TitlePattern = fields[1].Trim();
+					rule.DocumentPattern = GetTrimmedPart(fields, 2);
+					rule.TitleReplacement = GetTrimmedPart(fields, 4);
+					rule.DocumentReplacement = GetTrimmedPart(fields, 3);
 
-					return r;
+					return rule;
 				}).ToArray();
 			}
 			catch (Exception ex)
@@ -264,10 +264,10 @@ namespace Plugins.CustomTitle
 			}
 		}
 
-		internal static string? GetTrimmedPart(string[] lines, int index)
+		internal static string? GetTrimmedPart(string[] fields, int index)
 		{
-			if (lines.Length <= index) return null;
-			string? value = lines[index]?.Trim();
+			if (fields.Length <= index) return null;
+			string? value = fields[index]?.Trim();
 			if (value != null && !string.IsNullOrEmpty(value))
 			{
 				return value;
