@@ -26,8 +26,6 @@ namespace Plugins.MsProject
 
         protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
         {
-            DocumentInfo result = null;
-
             dynamic msProject = null;
 
             try
@@ -44,7 +42,7 @@ namespace Plugins.MsProject
                 documentInfo.DocumentGroupName = Path.GetFileNameWithoutExtension(activeProjectFullName);
                 documentInfo.DocumentName = activeProjectFullName;
                 documentInfo.DocumentType = "text";
-                result = documentInfo;
+                return documentInfo;
             }
             finally
             {
@@ -53,7 +51,6 @@ namespace Plugins.MsProject
                     Marshal.ReleaseComObject(msProject);
                 }
             }
-            return result;
         }
     }
 }
